@@ -49,6 +49,7 @@ public class StandIn
     readonly ConcurrentDictionary<string, AuthRequest> requests = new();
     readonly ConcurrentDictionary<string, long> tokens = new();
     readonly ConcurrentDictionary<string, Key> keys = new();
+    readonly ConcurrentDictionary<string, Key> newestKeys = new();
 
     // The phone: told of each new request.
     public event Action<AuthRequest>? RequestCreated;
@@ -129,12 +130,12 @@ public class StandIn
             if (owner == null || string.IsNullOrEmpty(pubkey))
                 return Results.NotFound();
             var key = new Key(Guid.NewGuid().ToString(), pubkey, keytype, DateTimeOffset.UtcNow.ToUnixTimeSeconds() + s.settings.KeyLifetimeSeconds, owner.User.UserId);
-            s.keys[key.key_uuid] = key;
+            s.keys[key.key_uuid] = s.newestKeys[key.user_id] = key;
             return Results.Json(new { uuid = key.key_uuid, key.expires });
         });
         v3.MapGet("/keys/{key_uuid}", (string key_uuid) => s.keys.TryGetValue(key_uuid, out var key) ? Results.Json(key) : Results.NotFound());
         v3.MapGet("/users/{user_id}/pubkey", (string user_id) =>
-            s.keys.Values.Where(k => k.user_id == user_id).MaxBy(k => k.expires) is { } key ? Results.Json(key) : Results.NotFound());
+            s.newestKeys.TryGetValue(user_id, out var key) ? Results.Json(key) : Results.NotFound());
         return app;
     }
 
