@@ -87,6 +87,7 @@ public class StandIn
         var s = standIn = new StandIn(app.Configuration.GetSection("Ixrivex").Get<Settings>() ?? new Settings());
         var application = new { access_id = s.settings.AccessId, display_name = s.settings.DisplayName, logo_uri = s.settings.LogoUri };
         var status = new Dictionary<string, string> { ["STATUS"] = "OK" };
+        Func<string, IResult> readRequest = uuid => s.requests.TryGetValue(uuid, out var r) ? Results.Json(View(r)) : Results.NotFound();
 
         var api = app.MapGroup("/api");
         api.MapGet("/health", () => status);
@@ -95,8 +96,8 @@ public class StandIn
         v2.AddEndpointFilter((ctx, next) => ctx.HttpContext.Request.RouteValues["accessId"] as string == s.settings.AccessId ? next(ctx) : ValueTask.FromResult<object?>(Results.NotFound()));
         v2.MapGet("/", () => application);
         v2.MapPost("/application_user/{username}/auth_request", (string username, string? action, string? description, int? ttl_seconds) =>
-            s.Create(s.settings.Users.FirstOrDefault(u => u.Username == username), action, description, ttl_seconds) is { } r ? Results.Json(View(r)) : Results.NotFound());
-        v2.MapGet("/auth_request/{uuid}", (string uuid) => s.requests.TryGetValue(uuid, out var r) ? Results.Json(View(r)) : Results.NotFound());
+            s.Create(username, action, description, ttl_seconds) is { } r ? Results.Json(View(r)) : Results.NotFound());
+        v2.MapGet("/auth_request/{uuid}", readRequest);
 
         api.MapGet("/v3/health", () => status);
         api.MapPost("/v3/token", (string? grant_type, string? client_id, string? client_secret) =>
@@ -120,10 +121,10 @@ public class StandIn
         });
         v3.MapGet("/", () => application);
         v3.MapPost("/auth", (string? username, string? action, string? description, int? ttl_seconds) =>
-            s.Create(s.settings.Users.FirstOrDefault(u => u.Username == username), action, description, ttl_seconds) is { } r
+            s.Create(username, action, description, ttl_seconds) is { } r
                 ? Results.Json(new { uuid = r.Uuid, created_at = r.CreatedAt.ToUnixTimeSeconds(), expires_at = r.ExpiresAt.ToUnixTimeSeconds(), expired = r.Expired })
                 : Results.NotFound());
-        v3.MapGet("/auth/{uuid}", (string uuid) => s.requests.TryGetValue(uuid, out var r) ? Results.Json(View(r)) : Results.NotFound());
+        v3.MapGet("/auth/{uuid}", readRequest);
         v3.MapPost("/keys", (string? pubkey, string? keytoken, string? keytype) =>
         {
             var owner = s.requests.Values.FirstOrDefault(r => keytoken != null && r.KeyToken == keytoken);
@@ -139,8 +140,9 @@ public class StandIn
         return app;
     }
 
-    AuthRequest? Create(User? user, string? action, string? description, int? ttlSeconds)
+    AuthRequest? Create(string? username, string? action, string? description, int? ttlSeconds)
     {
+        var user = settings.Users.FirstOrDefault(u => u.Username == username);
         if (user == null)
             return null;
         var r = new AuthRequest { User = user, Action = action, Description = description, ExpiresAt = DateTimeOffset.UtcNow.AddSeconds(ttlSeconds ?? 300) };
